@@ -140,7 +140,7 @@ namespace Subassembly
                 {
                     // Thrown out of the static constructor, so the compiler errors appear as the
                     // inner exception of the TypeInitializationException.
-                    throw new ApplicationException("Failed to compile assembly from source!" + results.Errors.ToString());
+                    throw new ApplicationException("Failed to compile assembly from source!" + Environment.NewLine + string.Join(Environment.NewLine, System.Linq.Enumerable.Cast<System.CodeDom.Compiler.CompilerError>(results.Errors)));
                 }
             }
         }

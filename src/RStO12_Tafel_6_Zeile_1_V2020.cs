@@ -100,13 +100,12 @@ namespace Subassembly
         {
             try
             { 
-                // Any failure here (missing DLL, missing type, constructor throwing) is swallowed,
-                // leaving the proxy and method fields null; each forwarding method then throws
-                // NullReferenceException when called.
+                // Any failure here (missing DLL, missing type, constructor throwing) is rethrown
+                // out of the static constructor, so the real cause appears as the inner exception
+                // of the TypeInitializationException.
                 Assembly asm = Assembly.LoadFrom(dllFile);
                 // The name must match the namespace and class emitted by the template after
-                // substitution; passing true makes a mismatch throw, which is absorbed by the
-                // catch below.
+                // substitution; passing true makes a mismatch throw.
                 Type t = asm.GetType("Autodesk.SubassemblyComposer.CivilRuntime.RStO12_Tafel_6_Zeile_1_V2020", true);
 
                 _DrawMethod = t.GetMethod("Draw");
@@ -119,9 +118,9 @@ namespace Subassembly
             }
             catch (Exception)
             {
-                // if we fail, the constructor is a good enough location to handle this issue
-                // currently, the code to start proxy instantiation is inside a constructor and
-                // so creating an exception will skip rest of the constructor.
+                // if we fail, the constructor is a good enough location to handle this issue;
+                // this is the constructor's last step, so rethrowing skips nothing else.
+                throw;
             }
         }
 

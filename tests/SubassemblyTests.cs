@@ -98,13 +98,14 @@ namespace Tests
         }
 
         [Fact]
-        public void AnotherNamespaceFailsAtTheFirstCall()
+        public void AnotherNamespaceFailsTheLoadWithItsCause()
         {
             EditTemplate("namespace ", "namespace Other.");
 
             string output = Start(1);
 
-            Assert.Contains("NullReferenceException", output);
+            Assert.Contains("TypeLoadException", output);
+            Assert.DoesNotContain("NullReferenceException", output);
             Assert.DoesNotContain("GetLogicalNames" + Values, output);
         }
     }

@@ -74,11 +74,7 @@ namespace Subassembly
 
                 compiledSourceCode = compiledSourceCode.Replace("%Version_Proxy%", "13.0.613.0");
 
-                string assemblyReference = "System.Windows.Forms.dll";
-                string assemblyReferenceCSharp = "Microsoft.CSharp.dll";
-                string assemblyReferenceSystem = "System.dll";
-
-                string[] dependentAssemblies = { assemblyReference, assemblyReferenceCSharp, assemblyReferenceSystem };
+                string[] dependentAssemblies = { "System.Windows.Forms.dll", "Microsoft.CSharp.dll", "System.dll" };
 
                 if (File.Exists(compiledDLLWithExtension_Proxy))
                 {

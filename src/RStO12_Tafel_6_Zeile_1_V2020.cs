@@ -69,7 +69,7 @@ namespace Subassembly
                 // in the template stays in the source and will most likely fail to compile.
                 string compiledSourceCode = templateSourceCode.Replace("%SubassemblyClassName_Proxy%", "RStO12_Tafel_6_Zeile_1_V2020");
 
-                // The XappXamlFileName may not be a safe identifier for the compiler. Hence, we use the compilation ID.
+                // The XamlFileName may not be a safe identifier for the compiler. Hence, we use the compilation ID.
                 compiledSourceCode = compiledSourceCode.Replace("%XamlFileName_Proxy%", "8d395cb0967c4b03b4f9ddeb354cc3f6");
 
                 compiledSourceCode = compiledSourceCode.Replace("%Version_Proxy%", "13.0.613.0");
